@@ -8,7 +8,6 @@ using System.Reflection;
 using MtgaMod.Helper;
 using MtgaMod.Manager;
 using MtgaMod.Patch;
-using Core.Interface;
 using UnityEngine;
 
 namespace MtgaMod
@@ -63,12 +62,13 @@ namespace MtgaMod
             {
                 (new PatchCondition(() => ModManager.ChineseFont != null), typeof(FontReplacePatch)),
                 (new PatchCondition(() => LocalizationManager.EnableFlag), typeof(CardLocalizationPatch)),
+                (new PatchCondition(() => LocalizationManager.EnableFlag), typeof(CardLocalizationPatch.Patch_SqlCardDataProvider_GetCardIds)),
                 (new PatchCondition(() => global::MtgaMod.Config.Configuration.CheckDisconnection.Value), typeof(CheckDisconnectionPatch)),
                 (new PatchCondition(() => global::MtgaMod.Config.Configuration.CollectionUseFour.Value), typeof(CollectionUseFourPatch)),
                 (new PatchCondition(() => global::MtgaMod.Config.Configuration.AlwaysExportEnglishDeck.Value), typeof(ExportEnglishPatch)),
                 (new PatchCondition(() => global::MtgaMod.Config.Configuration.DisplayAbilityHangerExtraInfo.Value), typeof(AbilityHangerPatch)),
                 (new PatchCondition(() => global::MtgaMod.Config.Configuration.ShowBoOneTimer.Value), typeof(BoOneTimerPatch)),
-                (new PatchCondition(() => false), typeof(CheckModUpdatePatch)),
+                (new PatchCondition(() => global::MtgaMod.Config.Configuration.AutoCheckModUpdate.Value), typeof(CheckModUpdatePatch)),
                 (new PatchCondition(() => global::MtgaMod.Config.Configuration.QuickActionMode.Value), typeof(QuickActionPatch))
             };
             // Patch
@@ -100,12 +100,13 @@ namespace MtgaMod
         // 打补丁失败即刻提醒
         void Update()
         {
+            // The game's UI comes up after the loader, so the alert waits for its SystemMessageManager.
+            if (_errorLog.Length > 0 && SystemMessageManager.Instance == null) return;
             if (_errorLog.Length > 0 && SystemMessageManager.Instance != null)
             {
                 SystemMessageManager.Instance.ShowOk("部分mod功能失效", "velrator：部分汉化功能暂不可用，请等待适配。\n其余功能可继续使用。\n受影响的模块：\n" + _errorLog, null);
             }
-            // Disabling the object stops further Update calls, so the check and the alert run on
-            // the first frame only.
+            // Disabling the object stops further Update calls, so the alert is shown once.
             gameObject.SetActive(false);
         }
     }

@@ -64,27 +64,27 @@ namespace MtgaMod.Model
             Log.Debug($"主牌色组统计: {this}，目标卡牌色组: {tmpColorCounts}");
             if (this.White+tmpColorCounts.White > 3)
             {
-                result |= (byte)DraftDeckColorEnum.White;
+                result |= (byte)DraftDeckColorEnum.W;
                 count++;
             }
             if (this.Blue + tmpColorCounts.Blue > 3)
             {
-                result |= (byte)DraftDeckColorEnum.Blue;
+                result |= (byte)DraftDeckColorEnum.U;
                 count++;
             }
             if (this.Black + tmpColorCounts.Black > 3)
             {
-                result |= (byte)DraftDeckColorEnum.Black;
+                result |= (byte)DraftDeckColorEnum.B;
                 count++;
             }
             if (this.Red + tmpColorCounts.Red > 3)
             {
-                result |= (byte)DraftDeckColorEnum.Red;
+                result |= (byte)DraftDeckColorEnum.R;
                 count++;
             }
             if (this.Green + tmpColorCounts.Green > 3)
             {
-                result |= (byte)DraftDeckColorEnum.Green;
+                result |= (byte)DraftDeckColorEnum.G;
                 count++;
             }
 
@@ -95,23 +95,23 @@ namespace MtgaMod.Model
             result = 0;
             if (this.White + tmpColorCounts.White > 0)
             {
-                result |= (byte)DraftDeckColorEnum.White;
+                result |= (byte)DraftDeckColorEnum.W;
             }
             if (this.Blue + tmpColorCounts.Blue > 0)
             {
-                result |= (byte)DraftDeckColorEnum.Blue;
+                result |= (byte)DraftDeckColorEnum.U;
             }
             if (this.Black + tmpColorCounts.Black > 0)
             {
-                result |= (byte)DraftDeckColorEnum.Black;
+                result |= (byte)DraftDeckColorEnum.B;
             }
             if (this.Red + tmpColorCounts.Red > 0)
             {
-                result |= (byte)DraftDeckColorEnum.Red;
+                result |= (byte)DraftDeckColorEnum.R;
             }
             if (this.Green + tmpColorCounts.Green > 0)
             {
-                result |= (byte)DraftDeckColorEnum.Green;
+                result |= (byte)DraftDeckColorEnum.G;
             }
             return (DraftDeckColorEnum)result;
         }

@@ -425,7 +425,7 @@ namespace MtgaMod.Patch
         /// connection, and the postfix switches back only if the field still holds it.
         /// </summary>
         [HarmonyPatch(typeof(SqlCardDataProvider), "GetCardIds")]
-        private class Patch_SqlCardDataProvider_GetCardIds
+        internal class Patch_SqlCardDataProvider_GetCardIds
         {
             static void Prefix(ref SqliteConnection ____dbConnection)
             {

@@ -9,7 +9,7 @@ namespace MtgaMod.Patch
     class SystemLibraryPatch
     {
         private const string HOSTNAME = "DESKTOP";
-        [HarmonyPatch(typeof(System.Reflection.AssemblyName), nameof(AssemblyName.Create))]
+        [HarmonyPatch(typeof(System.Reflection.AssemblyName), "Create")]
         [HarmonyPrefix]
         static void Prefix_AssemblyName_Create(ref bool fillCodebase)
         {
