@@ -289,15 +289,14 @@ namespace MtgaMod.Patch
                 if (__result) return;
                 if ("en-US".Equals(language)) return;
 
-                // Unlike the other fallbacks, this retries while the field does not hold
-                // DirectDbConnection. The two SwapDirectDbConnection calls leave the field where
-                // it started.
+                // Like the other fallbacks, this retries while the field holds DirectDbConnection:
+                // the field points at the original connection for the nested call only.
                 lock (LocalizationManager.DirectDbConnection)
                 {
                     // swap
-                    if (____dbConnection != LocalizationManager.DirectDbConnection)
+                    if (____dbConnection == LocalizationManager.DirectDbConnection)
                     {
-                        LocalizationManager.SwapDirectDbConnection(ref ____dbConnection);
+                        ____dbConnection = LocalizationManager.OldDirectDbConnection;
                         Traverse method = GetTryGetLocIdFromLocalizedText(ref __instance);
                         if (method != null)
                         {
@@ -311,8 +310,12 @@ namespace MtgaMod.Patch
                             object[] param = new object[] { language, localizedText, locId };
                             __result = (bool)method.GetValue(param);
                             locId = (uint)param[2];
+                            // The nested call's commands are on the original connection: dropped
+                            // too, so the next look-up prepares them on the translated one.
+                            ____dbCommandGetLocIdFromEqualText.Remove(value);
+                            ____dbCommandGetLocIdFromLikeText.Remove(value);
                         }
-                        LocalizationManager.SwapDirectDbConnection(ref ____dbConnection);
+                        ____dbConnection = LocalizationManager.DirectDbConnection;
                     }
                 }
             }
