@@ -38,7 +38,7 @@ namespace MtgaMod.Config
             UserSkillLevel = config.Bind("config", "UserSkillLevel", UserSkillLevelEnum.all, "筛选17lands数据来源的玩家水平");
             AlwaysExportEnglishDeck = config.Bind("config", "AlwaysExportEnglishDeck", true, "是否总是用英文导出套牌");
             DisplayAbilityHangerExtraInfo = config.Bind("config", "DisplayAbilityHangerExtraInfo", true, "是否显示卡牌侧边栏");
-            // Defaults to true, which replaces every draft type with PremierDraft or PickTwoDraft.
+            // Defaults to true, which replaces BotDraft and MWM with PremierDraft or PickTwoDraft.
             AlwaysPremier = config.Bind("config", "AlwaysPremier", true, "是否在快抓或某些周中轮抓中显示真人轮抓17lands数据");
             CheckDisconnection = config.Bind("config", "CheckDisconnection", true, "是否开启掉线检测功能，检测到掉线后会弹窗提示");
             DisplayCardMemo = config.Bind("config", "DisplayCardMemo", false, "是否显示卡牌备注，卡牌备注需要按格式填写BepInEx/extras/memo.json");

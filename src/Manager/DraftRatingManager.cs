@@ -132,8 +132,8 @@ namespace MtgaMod.Manager
         }
         private static string ReplaceDraftType(string setCode, string draftType)
         {
-            // AlwaysPremier replaces every draft type, not only the listed ones.
-            if (Configuration.AlwaysPremier.Value || replaceableDraftTypes.Contains(draftType))
+            // Only the listed draft types are replaced, and only while AlwaysPremier is on.
+            if (Configuration.AlwaysPremier.Value && replaceableDraftTypes.Contains(draftType))
             {
                 if (pickTwoDraftSets.Contains(setCode))
                 {

@@ -96,7 +96,7 @@ namespace MtgaMod.Patch
                     collectionCheckMark.UpdateActive(false);
                     collectionText.transform.parent.gameObject.UpdateActive(true);
                     var localPosition = collectionText.transform.parent.gameObject.transform.localPosition;
-                    collectionText.transform.parent.gameObject.transform.localPosition = new Vector3(localPosition.x, localPosition.x, localPosition.z);
+                    collectionText.transform.parent.gameObject.transform.localPosition = new Vector3(localPosition.x, localPosition.y, localPosition.z);
                     collectionText.SetText(imporvementStr);
                 }
             }

@@ -140,6 +140,7 @@ namespace Wotc.Mtga.Wrapper.Draft
             _collectionCheckMark = new GameObject("CollectionCheckMark");
             var background = new GameObject("CollectionBackground");
             background.transform.SetParent(_collectionAnchor.transform, false);
+            background.transform.localPosition = new Vector3(0, -0.6f, 0);
             _collectionText = new GameObject("CollectionText").AddComponent<TextMeshPro>();
             _collectionText.transform.SetParent(background.transform, false);
             _collectionAnchor.SetActive(false);

@@ -83,7 +83,7 @@ namespace SeventeenLands
                 var query = context.Request.QueryString;
                 lock (Requests)
                 {
-                    Requests.Add(context.Request.Url.Query);
+                    Requests.Add(context.Request.Url.Query.TrimStart('?'));
                 }
                 var body = context.Request.Url.AbsolutePath == "/api/card_data"
                     ? JsonSerializer.Serialize(CardData(query["expansion"], query["event_type"], query["user_group"], query["colors"]))
