@@ -62,6 +62,10 @@ namespace MtgaMod.Tests
             Assert.False(db.Direct.TryGetLocIdFromLocalizedText("ja-JP", "无此牌", out _));
             Assert.True(db.Direct.TryGetLocIdFromLocalizedText("ja-JP", "墓地低语", out locId));
             Assert.Equal(13u, locId);
+            // A later instance retries on its own connection, the earlier one being disposed.
+            db.Direct.Dispose();
+            Assert.True(_game.BuildCardDatabase().Direct.TryGetLocIdFromLocalizedText("ja-JP", "潮呼び", out locId));
+            Assert.Equal(12u, locId);
             Assert.Equal(14u, db.Cards.GetCardRecordById(1004, null).TitleId);
             Assert.Equal("Settings", NewClientText().GetLocalizedText("MainNav/Settings/Title"));
         }

@@ -232,7 +232,8 @@ namespace MtgaMod.Manager
         static LocalizationManager()
         {
             // Everything below runs once, on first access to any member. If anything throws,
-            // EnableFlag stays false, and members assigned before the throw keep their values.
+            // EnableFlag stays false, and members assigned before the throw keep their values;
+            // the connections among them are closed.
             try
             {
                 Log.Debug("初始化本地化管理器");
@@ -344,6 +345,10 @@ namespace MtgaMod.Manager
             catch (Exception exception)
             {
                 _enableFlag = false;
+                _greDbConnection?.Dispose();
+                _directDbConnection?.Dispose();
+                _cardsDbConnection?.Dispose();
+                _clientLocalizationConnection?.Dispose();
                 Log.Error(exception);
                 Log.Debug("本地化管理器初始化失败");
             }

@@ -60,7 +60,7 @@ namespace MtgaMod.Patch
                 }
 
                 var playerTimer = ____playerTimerProvider.GetPlayerTimer(player.InstanceId);
-                BindBoOneTimer(player, playerTimer);
+                RefreshBoundTimer(player, playerTimer);
             }
             catch (Exception ex)
             {

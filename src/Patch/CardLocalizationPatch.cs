@@ -260,14 +260,13 @@ namespace MtgaMod.Patch
         }
 
         /// <summary>
-        /// Created once from the first instance passed in and then reused for every later call.
+        /// Created for the instance passed in, so the call runs on that instance and its connection.
         /// </summary>
         private static Traverse _tryGetLocIdFromLocalizedText;
 
         private static Traverse GetTryGetLocIdFromLocalizedText(ref SqlDirectDatabaseUtilities __instance)
         {
-            if (_tryGetLocIdFromLocalizedText == null)
-                _tryGetLocIdFromLocalizedText = Traverse.Create(__instance).Method("TryGetLocIdFromLocalizedText", new Type[] { typeof(string), typeof(string), typeof(uint).MakeByRefType() });
+            _tryGetLocIdFromLocalizedText = Traverse.Create(__instance).Method("TryGetLocIdFromLocalizedText", new Type[] { typeof(string), typeof(string), typeof(uint).MakeByRefType() });
             return _tryGetLocIdFromLocalizedText;
         }
 

@@ -244,8 +244,8 @@ namespace MtgaMod.Patch
                     var array = eventNameS.Split('_');
                     #pragma warning disable CS4014
                     // Not awaited, so the labels are filled in later. Exceptions inside
-                    // SetCardRating never reach the catch below.
-                    SetCardRating(____draftPackHolder, ____cardDatabase, array);
+                    // SetCardRating never reach the catch below, and are logged when it fails.
+                    SetCardRating(____draftPackHolder, ____cardDatabase, array).ContinueWith(task => Log.Error(task.Exception), TaskContinuationOptions.OnlyOnFaulted);
                     #pragma warning restore CS4014
                 }
 

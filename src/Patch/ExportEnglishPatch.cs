@@ -88,6 +88,8 @@ namespace MtgaMod.Patch
         [HarmonyPrefix]
         static bool Prefix_WrapperDeckUtilities_ToExportString_BySection(ref System.Text.StringBuilder builder, ref System.Collections.Generic.List<Wizards.Mtga.FrontDoorModels.CardInDeck> cardCollection, ref ICardDatabaseAdapter db)
         {
+            // The section's lines already appended are dropped before the game's version runs.
+            var length = builder.Length;
             try
             {
                 // Hard-coded so the export does not follow the current client language.
@@ -102,6 +104,7 @@ namespace MtgaMod.Patch
             catch (Exception e)
             {
                 Log.Error(e);
+                builder.Length = length;
                 return true;
             }
         }
