@@ -71,7 +71,7 @@ namespace MtgaMod.Patch
             }
         }
 
-        public static void RefreshCardView(string cardName, BASE_CDC cardView, AbilityHangerView ____view)
+        public static void RefreshCardView(string cardName, BASE_CDC cardView, AbilityHangerView view)
         {
             // 拼合两部分信息
             var stringBuilder = new StringBuilder();
@@ -103,7 +103,7 @@ namespace MtgaMod.Patch
             }
 
             //  刷新
-            ____view.CleanupAllHangers();
+            view.CleanupAllHangers();
             // When neither map gave text, for example outside a draft, this falls back to set
             // code, rarity and id.
             if (stringBuilder.Length == 0)
@@ -111,14 +111,14 @@ namespace MtgaMod.Patch
                 var model = cardView.Model;
                 // A null map gives an empty rarity. A rarity absent from the map throws, which the
                 // hover prefix catches.
-                var memo = ModManager.RarityNameMap?[model.Rarity];
+                var rarityName = ModManager.RarityNameMap?[model.Rarity];
 
-                var info = $"系列代码：{model.ExpansionCode}\n稀有度：{memo}\n内部编号：{model.GrpId}{CardMemoManager.GetCardMemo(cardName)}";
-                ____view.CreateHangerItem("Mod卡牌信息", false, info, false, "", false, null);
+                var info = $"系列代码：{model.ExpansionCode}\n稀有度：{rarityName}\n内部编号：{model.GrpId}{CardMemoManager.GetCardMemo(cardName)}";
+                view.CreateHangerItem("Mod卡牌信息", false, info, false, "", false, null);
             }
             else
             {
-                ____view.CreateHangerItem("Mod轮抓信息<size=50%>(数据提供:17lands)</size>", false, stringBuilder.ToString(), false, "", false, null);
+                view.CreateHangerItem("Mod轮抓信息<size=50%>(数据提供:17lands)</size>", false, stringBuilder.ToString(), false, "", false, null);
             }
         }
 

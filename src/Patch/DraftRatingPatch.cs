@@ -29,21 +29,21 @@ namespace MtgaMod.Patch
         /// <summary>
         /// 设置选牌界面卡牌评分
         /// </summary>
-        private static async Task SetCardRating(DraftPackHolder ____draftPackHolder, CardDatabase ____cardDatabase, string[] array)
+        private static async Task SetCardRating(DraftPackHolder draftPackHolder, CardDatabase cardDatabase, string[] eventNameParts)
         {
             // The first two '_'-separated parts of the event name select the rating table, so the
             // name must have at least two parts.
-            var myDraftData = await DraftRatingManager.GetCardRatingMapAsync(array[0], array[1], DraftDeckColorEnum.NONE);
-            foreach (var cardView in ____draftPackHolder.GetAllCardViews())
+            var draftInfo = await DraftRatingManager.GetCardRatingMapAsync(eventNameParts[0], eventNameParts[1], DraftDeckColorEnum.NONE);
+            foreach (var cardView in draftPackHolder.GetAllCardViews())
             {
                 // Ratings are looked up by the en-US title, whatever language the client uses.
-                var cardTitle = ____cardDatabase.CardTitleProvider.GetCardTitle(cardView.Card.GrpId,
+                var cardTitle = cardDatabase.CardTitleProvider.GetCardTitle(cardView.Card.GrpId,
                     null, true, "en-US", false);
                 DraftCardData cardData;
-                var avgData = myDraftData.AvgData;
+                var avgData = draftInfo.AvgData;
                 // GetCardData never yields null. An unmatched card gets all-null fields, which
                 // render as the 无 placeholder in white.
-                myDraftData.GetCardData(cardTitle, out cardData);
+                draftInfo.GetCardData(cardTitle, out cardData);
                 if (Config.Configuration.AdvancedDraftRating.Value)
                 {
                     var sb = new System.Text.StringBuilder();
@@ -79,12 +79,12 @@ namespace MtgaMod.Patch
                 else
                 {
                     // Shown when the card has no improvement value.
-                    var imporvementStr = "???";
+                    var improvementStr = "???";
                     if (cardData.DrawnImprovementWinRate.HasValue)
                     {
                         double winRate = cardData.DrawnImprovementWinRate.Value;
                         // F1 rounds to one decimal, e.g. 3.456 becomes "3.5".
-                        imporvementStr = $"<color=\"{GetDataColor(cardData.DrawnImprovementWinRate, avgData.DrawnImprovementWinRate)}\"><size=90%>{winRate.ToString("F1")}</size></color>";
+                        improvementStr = $"<color=\"{GetDataColor(cardData.DrawnImprovementWinRate, avgData.DrawnImprovementWinRate)}\"><size=90%>{winRate.ToString("F1")}</size></color>";
                     }
                     
 
@@ -97,7 +97,7 @@ namespace MtgaMod.Patch
                     collectionText.transform.parent.gameObject.UpdateActive(true);
                     var localPosition = collectionText.transform.parent.gameObject.transform.localPosition;
                     collectionText.transform.parent.gameObject.transform.localPosition = new Vector3(localPosition.x, localPosition.y, localPosition.z);
-                    collectionText.SetText(imporvementStr);
+                    collectionText.SetText(improvementStr);
                 }
             }
         }
@@ -186,8 +186,8 @@ namespace MtgaMod.Patch
 
         /// <summary>
         /// Replaces the original method. When show is true the mode flips; when it is false the
-        /// current mode is redrawn. Example: if ratings are showing and show is true, the flag is
-        /// true and counts are drawn.
+        /// current mode is redrawn. Example: if ratings are showing and show is true,
+        /// showCollectionInfo is true and counts are drawn.
         /// </summary>
         [HarmonyPatch(typeof(DraftContentController), "UpdateCardCollectionInfo")]
         [HarmonyPrefix]
@@ -197,19 +197,19 @@ namespace MtgaMod.Patch
             ref DraftDeckManager ____draftDeckManager,
             ref Wotc.Mtga.Events.LimitedPlayerEvent ____limitedEvent, ref CardDatabase ____cardDatabase)
         {
-            bool flag = false;
+            bool showCollectionInfo = false;
             if (show)
             {
-                flag = !nowShowCollectionInfoState;
+                showCollectionInfo = !nowShowCollectionInfoState;
             }
             else
             {
-                flag = nowShowCollectionInfoState;
+                showCollectionInfo = nowShowCollectionInfoState;
             }
 
             try
             {
-                if (flag)
+                if (showCollectionInfo)
                 {
                     foreach (var cardView in ____draftPackHolder.GetAllCardViews())
                     {
@@ -232,26 +232,26 @@ namespace MtgaMod.Patch
                     {
                         return false;
                     }
-                    var eventNameS = Traverse.Create(____limitedEvent.DraftPod).Field("_eventId").GetValue<string>();
-                    if (____limitedEvent.DraftPod.InternalEventName == null && eventNameS == null) return false;
+                    var eventName = Traverse.Create(____limitedEvent.DraftPod).Field("_eventId").GetValue<string>();
+                    if (____limitedEvent.DraftPod.InternalEventName == null && eventName == null) return false;
                     // InternalEventName takes precedence over the private _eventId when both
                     // exist.
                     if (____limitedEvent.DraftPod.InternalEventName != null)
                     {
-                        eventNameS = ____limitedEvent.DraftPod.InternalEventName;
+                        eventName = ____limitedEvent.DraftPod.InternalEventName;
                     }
 
-                    var array = eventNameS.Split('_');
+                    var eventNameParts = eventName.Split('_');
                     #pragma warning disable CS4014
                     // Not awaited, so the labels are filled in later. Exceptions inside
                     // SetCardRating never reach the catch below, and are logged when it fails.
-                    SetCardRating(____draftPackHolder, ____cardDatabase, array).ContinueWith(task => Log.Error(task.Exception), TaskContinuationOptions.OnlyOnFaulted);
+                    SetCardRating(____draftPackHolder, ____cardDatabase, eventNameParts).ContinueWith(task => Log.Error(task.Exception), TaskContinuationOptions.OnlyOnFaulted);
                     #pragma warning restore CS4014
                 }
 
                 // The state changes only after drawing succeeds. If an exception is thrown, the
                 // previous mode is kept.
-                nowShowCollectionInfoState = flag;
+                nowShowCollectionInfoState = showCollectionInfo;
                 ____showCollectionInfo = nowShowCollectionInfoState;
                 // Always false, so the original method never runs.
                 return false;
@@ -274,8 +274,8 @@ namespace MtgaMod.Patch
             if (cardData.HasValue)
             {
                 var diff = cardData - avgData;
-                var moreBig = preferBig ? 1 : -1;
-                var value = diff * moreBig;
+                var sign = preferBig ? 1 : -1;
+                var value = diff * sign;
                 if (value >= 0)
                 {
                     return "green";
@@ -301,7 +301,7 @@ namespace MtgaMod.Patch
                 // Outside advanced mode the previously stored counter is left untouched.
                 if (!Config.Configuration.AdvancedDraftRating.Value) return;
                 // A fresh counter on each update replaces the totals instead of adding to them.
-                var colorCounter = new Model.ColorCounter();
+                var colorCounter = new ColorCounter();
 
                 foreach (var card in deck.Main)
                 {
