@@ -19,7 +19,7 @@ namespace MtgaMod.Patch
 
         [HarmonyPatch(typeof(HomePageContentController), "Activate")]
         [HarmonyPostfix]
-        private static void Postfix_HomePageContentController_Init(ref bool active)
+        private static void Postfix_HomePageContentController_Activate(ref bool active)
         {
             try
             {

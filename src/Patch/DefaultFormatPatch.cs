@@ -29,8 +29,8 @@ namespace MtgaMod.Patch
                     if (____selectedBucket == 0)
                     {
                         string format = Configuration.DefaultFormat.Value;
-                        var client_Deck = DeckFormatUtils.NewDeck(____formatManager.GetSafeFormat(format), ____decksManager);
-                        method.GetValue(new object[] { client_Deck, format.IsAmbiguous() });
+                        var clientDeck = DeckFormatUtils.NewDeck(____formatManager.GetSafeFormat(format), ____decksManager);
+                        method.GetValue(new object[] { clientDeck, format.IsAmbiguous() });
                         return false;
                     }
                 }
@@ -53,8 +53,8 @@ namespace MtgaMod.Patch
                 if (!____decksManager.ShowDeckLimitError())
                 {
                     string format = Configuration.DefaultFormat.Value;
-                    var client_Deck = DeckFormatUtils.NewDeck(____formatManager.GetSafeFormat(format), ____decksManager);
-                    DeckBuilderContext newDeckContext = new DeckBuilderContext(DeckServiceWrapperHelpers.ToAzureModel(client_Deck));
+                    var clientDeck = DeckFormatUtils.NewDeck(____formatManager.GetSafeFormat(format), ____decksManager);
+                    DeckBuilderContext newDeckContext = new DeckBuilderContext(DeckServiceWrapperHelpers.ToAzureModel(clientDeck));
                     SceneLoader.GetSceneLoader().GoToDeckBuilder(newDeckContext, true);
                     AudioManager.PlayAudio(WwiseEvents.sfx_ui_generic_click, __instance.gameObject);
                 }

@@ -28,17 +28,17 @@ namespace MtgaMod.Patch
                 // method compares equal, so the removal matches.
                 ____languageDropDown.onValueChanged.RemoveListener(unityAction);
                 ___Languages.Clear();
-                Traverse getValueM = Traverse.Create(__instance).Method("GetNativeLanguageValue", new Type[] { typeof(string) });
-                foreach (string text in new List<string>() { "en-US", "ja-JP" })
+                Traverse getNativeLanguageValue = Traverse.Create(__instance).Method("GetNativeLanguageValue", new Type[] { typeof(string) });
+                foreach (string language in new List<string>() { "en-US", "ja-JP" })
                 {
-                    string text2 = (string)getValueM.GetValue(new object[] { text });
+                    string nativeLanguage = (string)getNativeLanguageValue.GetValue(new object[] { language });
                     // Keys are display names. A duplicate name would make Add throw, and the
                     // original would then run.
-                    ___Languages.Add(text2, text);
+                    ___Languages.Add(nativeLanguage, language);
                 }
-                List<TMP_Dropdown.OptionData> list = (from s in ___Languages
-                                                      select new TMP_Dropdown.OptionData(s.Key)).ToList<TMP_Dropdown.OptionData>();
-                ____languageDropDown.options = list;
+                List<TMP_Dropdown.OptionData> options = (from s in ___Languages
+                                                         select new TMP_Dropdown.OptionData(s.Key)).ToList();
+                ____languageDropDown.options = options;
                 ____languageDropDown.value = 0;
                 int dropDownIndexOfLanguage = (int)Traverse.Create(__instance).Method("GetDropDownIndexOfLanguage", new Type[] { typeof(string) }).GetValue(new object[] { MDNPlayerPrefs.PLAYERPREFS_ClientLanguage });
                 // -1 means the saved language is not in the list, which leaves the first entry
@@ -76,7 +76,7 @@ namespace MtgaMod.Patch
         //birthday login page 
         [HarmonyPatch(typeof(BirthLanguagePanel), "SetUpLanguages")]
         [HarmonyPrefix]
-        static bool Prefix(ref List<string> __result, ref Dictionary<int, string> ____indexToLanguage, ref Dictionary<string, int> ____languageToIndex)
+        static bool Prefix_BirthLanguagePanel_SetUpLanguages(ref List<string> __result, ref Dictionary<int, string> ____indexToLanguage, ref Dictionary<string, int> ____languageToIndex)
         {
             try
             {

@@ -23,11 +23,11 @@ namespace MtgaMod.Patch
             try
             {
                 DateTime gameTime = Assets.Core.Shared.Code.ServerGameTime.GameTime;
-                bool flag = ____expirationTime != default;
-                if (____showLabel != flag)
+                bool showLabel = ____expirationTime != default;
+                if (____showLabel != showLabel)
                 {
-                    ____showLabel = flag;
-                    ____detailLabel.gameObject.UpdateActive(flag);
+                    ____showLabel = showLabel;
+                    ____detailLabel.gameObject.UpdateActive(showLabel);
                 }
                 TimeSpan ts = ____expirationTime - gameTime;
                 // Only the seconds component is compared, so the text is rebuilt about once per
@@ -96,11 +96,11 @@ namespace MtgaMod.Patch
                     string[] replacements = playerNameReplacement.Split(';');
                     foreach (string replacement in replacements)
                     {
-                        string[] temp = replacement.Split('=');
-                        if (temp.Length != 2) continue;
-                        string playerName = temp[0];
-                        string newName = temp[1];
-                        if (Regex.IsMatch(value, playerName))
+                        string[] pair = replacement.Split('=');
+                        if (pair.Length != 2) continue;
+                        string pattern = pair[0];
+                        string newName = pair[1];
+                        if (Regex.IsMatch(value, pattern))
                         {
                             ____screenName = newName;
                             break;
@@ -183,8 +183,8 @@ namespace MtgaMod.Patch
                 {
                     // Pantry.Get throws ArgumentOutOfRangeException when nothing is registered,
                     // and that exception is how a missing service is detected here.
-                    var x = Wizards.Mtga.Pantry.Get<SceneUITransforms>();
-                    if (x != null)
+                    var registered = Wizards.Mtga.Pantry.Get<SceneUITransforms>();
+                    if (registered != null)
                     {
                         Log.Debug("SideboardFix: SceneUITransforms service exists");
                         return true;

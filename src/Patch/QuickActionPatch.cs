@@ -20,12 +20,12 @@ namespace MtgaMod.Patch {
                 {
                     return true;
                 }
-                var list = greInteractions.Where(x => x.IsActive).ToList();
+                var activeInteractions = greInteractions.Where(x => x.IsActive).ToList();
                 // A single active action for the clicked entity is submitted at once. No entry, no
                 // active action or several active ones fall through to the game's normal handling.
-                if (list.Count == 1)
+                if (activeInteractions.Count == 1)
                 {
-                    Traverse.Create(__instance).Method("SubmitAction", new System.Type[] { typeof(GreInteraction) }).GetValue(new object[] { list[0] });
+                    Traverse.Create(__instance).Method("SubmitAction", new System.Type[] { typeof(GreInteraction) }).GetValue(new object[] { activeInteractions[0] });
                     return false;
                 }
                 return true;

@@ -58,7 +58,7 @@ namespace MtgaMod.Patch
                     return;
                 }
                 // Only misses are retried.
-                if (__result == true)
+                if (__result)
                 {
                     return;
                 }
