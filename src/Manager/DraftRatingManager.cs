@@ -58,7 +58,7 @@ namespace MtgaMod.Manager
         {
             get
             {
-                return (Configuration.UserSkillLevel.Value == 0) ? null : Configuration.UserSkillLevel.Value.ToString();
+                return (Configuration.UserSkillLevel.Value == UserSkillLevelEnum.all) ? null : Configuration.UserSkillLevel.Value.ToString();
             }
         }
         public static ColorCounter DraftColorCounter
@@ -71,10 +71,10 @@ namespace MtgaMod.Manager
         public static DraftDeckColorEnum GetDraftColorEnumWithCard(IEnumerable<CardColor> colors)
         {
             // The task is not awaited. This only starts caching the group's data for a later call.
-            var enum_ = DraftColorCounter.GetColorEnum(colors);
-            Log.Debug($"推断色组：{enum_}");
-            GetCardRatingMapAsync(OnGoingDraftType, OnGoingSetCode, enum_);
-            return enum_;
+            var draftColor = DraftColorCounter.GetColorEnum(colors);
+            Log.Debug($"推断色组：{draftColor}");
+            GetCardRatingMapAsync(OnGoingDraftType, OnGoingSetCode, draftColor);
+            return draftColor;
         }
         public static void SetUserSkillLevel(UserSkillLevelEnum level)
         {
@@ -181,7 +181,7 @@ namespace MtgaMod.Manager
                     // Cards with no game count, or fewer games than the threshold (200 by
                     // default), are left out.
                     if (cardInfo.game_count != null
-                        && (long?)cardInfo.game_count >= (long)Configuration.DataAmountThreshold.Value)
+                        && cardInfo.game_count >= Configuration.DataAmountThreshold.Value)
                     {
                         cardDict.AddCardData(cardInfo.name, cardInfo);
                     }

@@ -26,14 +26,14 @@ namespace MtgaMod.Manager
                     if (_modFont == null)
                     {
                         var fontName = Configuration.FontName.Value;
-                        var pathLoad = Path.Combine(DirectoryHelper.FontDirectory, fontName);
-                        Log.Debug("尝试加载字体：" + pathLoad);
-                        var bundle = AssetBundle.LoadFromFile(pathLoad);
+                        var fontPath = Path.Combine(DirectoryHelper.FontDirectory, fontName);
+                        Log.Debug("尝试加载字体：" + fontPath);
+                        var bundle = AssetBundle.LoadFromFile(fontPath);
                         // _modFont stays null, so every later access tries to load the bundle
                         // again.
                         if (bundle == null)
                         {
-                            Log.Debug("没找到字体：" + pathLoad);
+                            Log.Debug("没找到字体：" + fontPath);
                             return _modFont;
                         }
                         // The asset name is the configured name plus " SDF", e.g.

@@ -135,7 +135,7 @@ namespace MtgaMod.Patch
                 // 开关
                 if (!LocalizationManager.EnableFlag) return;
                 // 找到结果不处理
-                if (__result.Count() != 0) return;
+                if (__result.Count != 0) return;
 
                 lock (LocalizationManager.GreDbConnection)
                 {
@@ -262,12 +262,9 @@ namespace MtgaMod.Patch
         /// <summary>
         /// Created for the instance passed in, so the call runs on that instance and its connection.
         /// </summary>
-        private static Traverse _tryGetLocIdFromLocalizedText;
-
-        private static Traverse GetTryGetLocIdFromLocalizedText(ref SqlDirectDatabaseUtilities __instance)
+        private static Traverse GetTryGetLocIdFromLocalizedText(SqlDirectDatabaseUtilities instance)
         {
-            _tryGetLocIdFromLocalizedText = Traverse.Create(__instance).Method("TryGetLocIdFromLocalizedText", new Type[] { typeof(string), typeof(string), typeof(uint).MakeByRefType() });
-            return _tryGetLocIdFromLocalizedText;
+            return Traverse.Create(instance).Method("TryGetLocIdFromLocalizedText", new Type[] { typeof(string), typeof(string), typeof(uint).MakeByRefType() });
         }
 
 
@@ -296,14 +293,14 @@ namespace MtgaMod.Patch
                     if (____dbConnection == LocalizationManager.DirectDbConnection)
                     {
                         ____dbConnection = LocalizationManager.OldDirectDbConnection;
-                        Traverse method = GetTryGetLocIdFromLocalizedText(ref __instance);
+                        Traverse method = GetTryGetLocIdFromLocalizedText(__instance);
                         if (method != null)
                         {
                             // Drops this language's cached equal and like commands so the nested
                             // call does not reuse ones prepared on the previous connection.
-                            Languages.ShortLangCodes.TryGetValue(language, out string value);
-                            ____dbCommandGetLocIdFromEqualText.Remove(value);
-                            ____dbCommandGetLocIdFromLikeText.Remove(value);
+                            Languages.ShortLangCodes.TryGetValue(language, out string shortLangCode);
+                            ____dbCommandGetLocIdFromEqualText.Remove(shortLangCode);
+                            ____dbCommandGetLocIdFromLikeText.Remove(shortLangCode);
                             // A reflected call returns the by-ref value in the argument array, so
                             // param[2] is copied back into locId.
                             object[] param = new object[] { language, localizedText, locId };
@@ -311,8 +308,8 @@ namespace MtgaMod.Patch
                             locId = (uint)param[2];
                             // The nested call's commands are on the original connection: dropped
                             // too, so the next look-up prepares them on the translated one.
-                            ____dbCommandGetLocIdFromEqualText.Remove(value);
-                            ____dbCommandGetLocIdFromLikeText.Remove(value);
+                            ____dbCommandGetLocIdFromEqualText.Remove(shortLangCode);
+                            ____dbCommandGetLocIdFromLikeText.Remove(shortLangCode);
                         }
                         ____dbConnection = LocalizationManager.DirectDbConnection;
                     }
