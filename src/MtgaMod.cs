@@ -5,6 +5,7 @@ using System;
 using System.Text;
 using System.Linq;
 using System.Reflection;
+using MtgaMod.Config;
 using MtgaMod.Helper;
 using MtgaMod.Manager;
 using MtgaMod.Patch;
@@ -63,13 +64,13 @@ namespace MtgaMod
                 (new PatchCondition(() => ModManager.ChineseFont != null), typeof(FontReplacePatch)),
                 (new PatchCondition(() => LocalizationManager.EnableFlag), typeof(CardLocalizationPatch)),
                 (new PatchCondition(() => LocalizationManager.EnableFlag), typeof(CardLocalizationPatch.Patch_SqlCardDataProvider_GetCardIds)),
-                (new PatchCondition(() => global::MtgaMod.Config.Configuration.CheckDisconnection.Value), typeof(CheckDisconnectionPatch)),
-                (new PatchCondition(() => global::MtgaMod.Config.Configuration.CollectionUseFour.Value), typeof(CollectionUseFourPatch)),
-                (new PatchCondition(() => global::MtgaMod.Config.Configuration.AlwaysExportEnglishDeck.Value), typeof(ExportEnglishPatch)),
-                (new PatchCondition(() => global::MtgaMod.Config.Configuration.DisplayAbilityHangerExtraInfo.Value), typeof(AbilityHangerPatch)),
-                (new PatchCondition(() => global::MtgaMod.Config.Configuration.ShowBoOneTimer.Value), typeof(BoOneTimerPatch)),
-                (new PatchCondition(() => global::MtgaMod.Config.Configuration.AutoCheckModUpdate.Value), typeof(CheckModUpdatePatch)),
-                (new PatchCondition(() => global::MtgaMod.Config.Configuration.QuickActionMode.Value), typeof(QuickActionPatch))
+                (new PatchCondition(() => Configuration.CheckDisconnection.Value), typeof(CheckDisconnectionPatch)),
+                (new PatchCondition(() => Configuration.CollectionUseFour.Value), typeof(CollectionUseFourPatch)),
+                (new PatchCondition(() => Configuration.AlwaysExportEnglishDeck.Value), typeof(ExportEnglishPatch)),
+                (new PatchCondition(() => Configuration.DisplayAbilityHangerExtraInfo.Value), typeof(AbilityHangerPatch)),
+                (new PatchCondition(() => Configuration.ShowBoOneTimer.Value), typeof(BoOneTimerPatch)),
+                (new PatchCondition(() => Configuration.AutoCheckModUpdate.Value), typeof(CheckModUpdatePatch)),
+                (new PatchCondition(() => Configuration.QuickActionMode.Value), typeof(QuickActionPatch))
             };
             // Patch
             foreach (var type in new[]
